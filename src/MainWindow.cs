@@ -635,9 +635,8 @@ namespace WeltaVio
             int count = 0;
             foreach (var path in pathArray)
             {
-                // The match is a substring of the full path, so the folder name counts too. More
-                // than one match returns empty.
-                if (path.ToLower().Contains("bsl") && path.ToLower().EndsWith(".exe"))
+                // Only the file name is matched, not the folder. More than one match returns empty.
+                if (Path.GetFileName(path).ToLower().Contains("bsl") && path.ToLower().EndsWith(".exe"))
                 {
                     count++;
                     tmp = path;
@@ -778,9 +777,7 @@ namespace WeltaVio
 
             BSLProcess.StartInfo.WorkingDirectory = Directory.GetParent(BSL).FullName;
             BSLProcess.StartInfo.FileName = BSL;
-            // Windows file names ignore case, so this matches the BSLscript.txt written by
-            // CreateBSLScript into the working directory.
-            BSLProcess.StartInfo.Arguments = "bslScript.txt";
+            BSLProcess.StartInfo.Arguments = "BSLscript.txt";
             BSLProcess.OutputDataReceived += BSLOutputHandler;
             BSLProcess.ErrorDataReceived += BSLOutputHandler;
 
