@@ -253,14 +253,16 @@ namespace WeltaVio
             {
                 try
                 {
-                    XmlReader reader = XmlReader.Create(config_path);
-                    reader.ReadToFollowing("OEM_NAME");
-                    oemName = reader.ReadElementContentAsString();
-                    // The device name is read from the element that follows OEM_NAME after a
-                    // single Read. A different layout makes the next call throw, and the catch
-                    // keeps the default name.
-                    reader.Read();
-                    deviceName = reader.ReadElementContentAsString();
+                    using (XmlReader reader = XmlReader.Create(config_path))
+                    {
+                        reader.ReadToFollowing("OEM_NAME");
+                        oemName = reader.ReadElementContentAsString();
+                        // The device name is read from the element that follows OEM_NAME after a
+                        // single Read. A different layout makes the next call throw, and the catch
+                        // keeps the default name.
+                        reader.Read();
+                        deviceName = reader.ReadElementContentAsString();
+                    }
                 }
                 catch(Exception e)
                 {
@@ -760,12 +762,20 @@ namespace WeltaVio
 
 
             // These are reset so that a retry judges only its own output and duration.
-            BSLOutput.Clear();
+            lock (BSLOutput)
+            {
+                BSLOutput.Clear();
+            }
             UpdateDurationStopwatch.Reset();
             UpdateTimer.Elapsed += UpdateTimer_Elapsed;
 
-            CreateBSLScript(Directory.GetParent(BSL).FullName, iAmSpeed);
-            CreatePass(Directory.GetParent(BSL).FullName);
+            // A script or password file that could not be written stops the run, as a missing
+            // binary does. The write error is already shown.
+            if (!CreateBSLScript(Directory.GetParent(BSL).FullName, iAmSpeed) || !CreatePass(Directory.GetParent(BSL).FullName))
+            {
+                UpdateFailed = true;
+                return;
+            }
 
             BSLProcess = new Process();
             // Redirecting stdout and stderr requires UseShellExecute to be false.
@@ -813,6 +823,14 @@ namespace WeltaVio
 
                 UpdateDurationStopwatch.Stop();
                 Dispatcher.BeginInvoke(new Action(StopProgressBar));
+
+                // HasExited does not wait for the output readers. WaitForExit without a timeout
+                // does, so the last lines, such as a closing failure, are in BSLOutput before it
+                // is checked.
+                if (BSLProcess.HasExited)
+                {
+                    BSLProcess.WaitForExit();
+                }
 
                 updatesuccessflag = CheckBSLOutput();                       // check BSL output for fail
                 // Success needs two things: no line of the BSL output contains "fail", and the run
@@ -922,7 +940,12 @@ namespace WeltaVio
             // A null Data marks the end of a stream. Empty lines are skipped as well.
             if (!String.IsNullOrEmpty(e.Data))
             {
-                BSLOutput.Add(e.Data);
+                // The stdout and stderr readers run on their own threads, and the timer thread
+                // reads the list, so every use of it takes the lock.
+                lock (BSLOutput)
+                {
+                    BSLOutput.Add(e.Data);
+                }
             }
         }
 
@@ -969,13 +992,16 @@ namespace WeltaVio
         private bool CheckBSLOutput()
         {
             bool success = true;
-            foreach (string s in BSLOutput)
+            lock (BSLOutput)
             {
-                // The match ignores case and finds "fail" anywhere in a line, for example "Failed"
-                // or "failure". Empty output counts as success, which leaves the result to the
-                // duration check.
-                if (s.ToLower().Contains("fail"))
-                    success = false;
+                foreach (string s in BSLOutput)
+                {
+                    // The match ignores case and finds "fail" anywhere in a line, for example
+                    // "Failed" or "failure". Empty output counts as success, which leaves the
+                    // result to the duration check.
+                    if (s.ToLower().Contains("fail"))
+                        success = false;
+                }
             }
             return success;
         }
