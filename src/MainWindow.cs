@@ -87,7 +87,7 @@ namespace WeltaVio
         string BinaryB;
         internal string COM = "Unknown";                                                        //name of the COM port
         Process BSLProcess;                                                                 //this process is the actual firmware update routine
-        private bool iAmSpeed = true;                                             //if true, BSL is started with USB fastmode
+        private bool FastMode = true;                                             //if true, BSL is started with USB fastmode
         private readonly List<string> BSLOutput = new List<string>();           //Output of the BSLscript process
         internal List<string> PortList = new List<string>();                    //list of all COM ports after user starts update 
         internal List<string> PortList_ON = new List<string>();                 //list of all COM ports after user connects device
@@ -525,7 +525,7 @@ namespace WeltaVio
 
             Duration duration;
 
-            if (iAmSpeed)
+            if (FastMode)
                 duration = new Duration(TimeSpan.FromSeconds(30));
             else
                 duration = new Duration(TimeSpan.FromSeconds(180));
@@ -771,7 +771,7 @@ namespace WeltaVio
 
             // A script or password file that could not be written stops the run, as a missing
             // binary does. The write error is already shown.
-            if (!CreateBSLScript(Directory.GetParent(BSL).FullName, iAmSpeed) || !CreatePass(Directory.GetParent(BSL).FullName))
+            if (!CreateBSLScript(Directory.GetParent(BSL).FullName, FastMode) || !CreatePass(Directory.GetParent(BSL).FullName))
             {
                 UpdateFailed = true;
                 return;
@@ -837,7 +837,7 @@ namespace WeltaVio
                 // took longer than 25 s in fast mode or 150 s in backup mode. A process that ends
                 // sooner counts as failed even when its output is clean. The thresholds sit below
                 // the 30 s and 180 s the progress bar is animated over.
-                if (updatesuccessflag && UpdateDurationStopwatch.ElapsedMilliseconds > (iAmSpeed ? 25000 : 150000))
+                if (updatesuccessflag && UpdateDurationStopwatch.ElapsedMilliseconds > (FastMode ? 25000 : 150000))
                 {
                     // step is incremented here on the timer thread, from 5 to 6, before the UI
                     // update runs. A later click on the Exit button then reaches case 6.
@@ -848,11 +848,11 @@ namespace WeltaVio
                 }
                 else
                 {
-                    // Only one retry is made. iAmSpeed is set to false here and never set back, so
+                    // Only one retry is made. FastMode is set to false here and never set back, so
                     // a second failure takes the else branch.
-                    if (iAmSpeed)
+                    if (FastMode)
                     {
-                        iAmSpeed = false;
+                        FastMode = false;
 
                         Message("\nUpdate Failed. Trying again in backup mode...");
 
