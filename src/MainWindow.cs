@@ -110,8 +110,8 @@ namespace WeltaVio
             GetPortNames(PortList);
             SetTexts(step);
             bool foundbinaries = FindBinaries();
-            var phase_version = GetVersion();
-            if (!foundbinaries || phase_version == string.Empty)
+            var version = GetVersion();
+            if (!foundbinaries || version == string.Empty)
             {
                 Message("Error! Binary not found! Update package not complete or corrupted.");
                 Update_Image.Visibility = Visibility.Hidden;
