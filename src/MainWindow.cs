@@ -957,16 +957,15 @@ namespace WeltaVio
                 Cleanup(Directory.GetParent(BSL).FullName, BSLProcess);
         }
 
-        private static void Cleanup(string path, Process BSL)
+        private static void Cleanup(string path, Process process)
         {
             try
             {
-                // The parameter hides the BSL field. Kill runs only while the process is still
-                // running.
-                if (BSL != null && !BSL.HasExited)
+                // Kill runs only while the process is still running.
+                if (process != null && !process.HasExited)
                 {
-                    BSL.Kill();
-                    BSL.Dispose();
+                    process.Kill();
+                    process.Dispose();
 
                 }
                 // File.Delete does nothing for a missing file. An exception from Kill skips these
