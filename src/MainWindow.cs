@@ -153,10 +153,8 @@ namespace WeltaVio
                 return string.Empty;
             string fver = "";
             string bver = "";
-            string tmp;
 
-            tmp = BinaryF;
-            fver = Path.GetFileNameWithoutExtension(tmp);
+            fver = Path.GetFileNameWithoutExtension(BinaryF);
             try
             {
                 // The text after the first "_X" becomes the version, for example "cmxf_X12" gives
@@ -167,12 +165,11 @@ namespace WeltaVio
             }
             catch
             {
-                fver = Path.GetFileNameWithoutExtension(tmp);
+                fver = Path.GetFileNameWithoutExtension(BinaryF);
             }
 
 
-            tmp = BinaryB;
-            bver = Path.GetFileNameWithoutExtension(tmp);
+            bver = Path.GetFileNameWithoutExtension(BinaryB);
             try
             {
                 bver = bver.Split(new string[] { "_X" }, StringSplitOptions.None)[1];
@@ -180,7 +177,7 @@ namespace WeltaVio
             }
             catch
             {
-                bver = Path.GetFileNameWithoutExtension(tmp);
+                bver = Path.GetFileNameWithoutExtension(BinaryB);
             }
 
             // The F and B files must carry the same version. A mismatch returns empty, which
@@ -188,7 +185,7 @@ namespace WeltaVio
             if (bver.Equals(fver))
             {
 
-                return fver.ToString();
+                return fver;
             }
             else
             {
@@ -452,8 +449,7 @@ namespace WeltaVio
                     {
                         try
                         {
-                            string s = Directory.GetParent(BSL).FullName;
-                            Cleanup(s, BSLProcess);
+                            Cleanup(Directory.GetParent(BSL).FullName, BSLProcess);
                         }
                         catch (Exception ex)
                         {
@@ -465,8 +461,7 @@ namespace WeltaVio
                 case 6:
                     try
                     {
-                        string s = Directory.GetParent(BSL).FullName;
-                        Cleanup(s, BSLProcess);
+                        Cleanup(Directory.GetParent(BSL).FullName, BSLProcess);
                     }
                     catch { }
 
